@@ -56,6 +56,17 @@ namespace YTDOWNLOADER
             HttpWebRequest Request;
             Request = (HttpWebRequest)WebRequest.Create(URL);
             Request.KeepAlive = true;
+            if (REFERRER != "")
+            {
+                Request.Referer = REFERRER;
+            }
+            if (PROXY != "")
+            {
+                Request.Proxy = new WebProxy(PROXY);
+            }
+            Request.AllowAutoRedirect = true;
+            // INTERVAL is in seconds and Timeout takes milliseconds, so 10 becomes 10000.
+            Request.Timeout = (INTERVAL * 1000);
             // The request is sent as POST only when PDATA is non-empty and GDATA is empty. The
             // body must be written before GetResponse is called.
             if (PDATA != "" && GDATA == "")
@@ -68,13 +79,6 @@ namespace YTDOWNLOADER
                 requestStream.Write(formBytes, 0, formBytes.Length);
                 requestStream.Close();
             }
-            if (REFERRER != "")
-            {
-                Request.Referer = REFERRER;
-            }
-            Request.AllowAutoRedirect = true;
-            // INTERVAL is in seconds and Timeout takes milliseconds, so 10 becomes 10000.
-            Request.Timeout = (INTERVAL * 1000);
             HttpWebResponse Response = (HttpWebResponse)Request.GetResponse();
             System.IO.Stream ResponseStream = Response.GetResponseStream();
             StreamReader reader = new StreamReader(ResponseStream);

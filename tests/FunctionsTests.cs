@@ -79,6 +79,40 @@ namespace YTDOWNLOADER.Tests
         }
 
         [Fact]
+        public void HKPVPostsTheFormWithItsReferrer()
+        {
+            Assert.Equal("posted", functions.HKPV(Serve("posted"), "a=1&b=2", "", 10, "http://ref.example/", ""));
+            Assert.Equal("POST", seen.HttpMethod);
+            Assert.Equal("application/x-www-form-urlencoded", seen.ContentType);
+            Assert.Equal("a=1&b=2", seenBody);
+            Assert.Equal("http://ref.example/", seen.Headers["Referer"]);
+        }
+
+        [Fact]
+        public void HKPVGoesThroughTheProxy()
+        {
+            // A plain socket, since HttpListener refuses a request for another host.
+            TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            new Thread(() =>
+            {
+                using (TcpClient client = proxy.AcceptTcpClient())
+                {
+                    StreamReader reader = new StreamReader(client.GetStream());
+                    seenBody = reader.ReadLine();
+                    while (!String.IsNullOrEmpty(reader.ReadLine()))
+                    {
+                    }
+                    byte[] bytes = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 7\r\nConnection: close\r\n\r\nproxied");
+                    client.GetStream().Write(bytes, 0, bytes.Length);
+                }
+                proxy.Stop();
+            }).Start();
+            Assert.Equal("proxied", functions.HKPV("http://video.invalid/watch?v=1", "", "", 10, "", "http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port + "/"));
+            Assert.Equal("GET http://video.invalid/watch?v=1 HTTP/1.1", seenBody);
+        }
+
+        [Fact]
         public void YTInfoFillsEveryFieldFromTheWatchPage()
         {
             YouTubeInfo info = Load(Serve(Stub("watch.html")));
