@@ -39,7 +39,7 @@ namespace YTDOWNLOADER
         }
         public string channelVideoIDS(string channel)
         {
-            string returner = "";
+            string returner = HKPV(channel, "", "", 10, "", "");
             string[] videoids = new string[500];
             int curVideoCount = 0;
             while (inBetween("/watch?v=", "&feature=channel_page", returner) != "")
@@ -47,8 +47,9 @@ namespace YTDOWNLOADER
                 string videoID = inBetween("/watch?v=", "&feature=channel_page", returner);
                 returner = returner.Replace("/watch?v=" + videoID + "&feature=channel_page", "");
                 videoids[curVideoCount] = videoID;
+                curVideoCount++;
             }
-            return returner;
+            return String.Join(",", videoids, 0, curVideoCount);
         }
         public string HKPV(string URL, string PDATA, string GDATA, int INTERVAL, string REFERRER, string PROXY)
         {

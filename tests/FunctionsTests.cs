@@ -113,6 +113,12 @@ namespace YTDOWNLOADER.Tests
         }
 
         [Fact]
+        public void ChannelVideoIDSListsEachLinkedVideoOnceInPageOrder()
+        {
+            Assert.Equal("first01,second2,third03", functions.channelVideoIDS(Serve(Stub("channel.html"))));
+        }
+
+        [Fact]
         public void YTInfoFillsEveryFieldFromTheWatchPage()
         {
             YouTubeInfo info = Load(Serve(Stub("watch.html")));
