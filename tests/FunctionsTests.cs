@@ -94,12 +94,13 @@ namespace YTDOWNLOADER.Tests
             // A plain socket, since HttpListener refuses a request for another host.
             TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
             proxy.Start();
+            string requestLine = null;
             new Thread(() =>
             {
                 using (TcpClient client = proxy.AcceptTcpClient())
                 {
                     StreamReader reader = new StreamReader(client.GetStream());
-                    seenBody = reader.ReadLine();
+                    requestLine = reader.ReadLine();
                     while (!String.IsNullOrEmpty(reader.ReadLine()))
                     {
                     }
@@ -109,7 +110,7 @@ namespace YTDOWNLOADER.Tests
                 proxy.Stop();
             }).Start();
             Assert.Equal("proxied", functions.HKPV("http://video.invalid/watch?v=1", "", "", 10, "", "http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port + "/"));
-            Assert.Equal("GET http://video.invalid/watch?v=1 HTTP/1.1", seenBody);
+            Assert.Equal("GET http://video.invalid/watch?v=1 HTTP/1.1", requestLine);
         }
 
         [Fact]
