@@ -139,9 +139,10 @@ namespace YTDOWNLOADER
                 VideoL = functions.inBetween("\"l\": ", ",", swfArgs);
                 VideoSK = functions.inBetween("\"sk\": \"", "\",", swfArgs);
                 VideoT = functions.inBetween("\"t\": \"", "\",", swfArgs);
-                HDAvailable = Convert.ToBoolean(functions.inBetween("var isHDAvailable = ", ";", htmlOfPage));
+                // A missing or unreadable HD flag or view count gives false or 0.
+                bool.TryParse(functions.inBetween("var isHDAvailable = ", ";", htmlOfPage), out HDAvailable);
                 // Thousands separators are stripped before parsing, so "1,234" gives 1234.
-                views = Convert.ToInt32(functions.inBetween("<span id=\"watch-view-count\">", "</span>", htmlOfPage).Replace(",", ""));
+                int.TryParse(functions.inBetween("<span id=\"watch-view-count\">", "</span>", htmlOfPage).Replace(",", ""), out views);
                 VideoName = functions.inBetween("<title>YouTube - ", "</title>", htmlOfPage);
                 // The thumbnail addresses depend on VideoID, so they are built after it is set.
                 PictureURLs = new string[] { "http://img.youtube.com/vi/" + VideoID + "/1.jpg", "http://img.youtube.com/vi/" + VideoID + "/2.jpg", "http://img.youtube.com/vi/" + VideoID + "/3.jpg" };

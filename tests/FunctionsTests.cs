@@ -142,6 +142,10 @@ namespace YTDOWNLOADER.Tests
             YouTubeInfo info = Load(Serve(Stub("watch.html").Replace("isHDAvailable = true", "isHDAvailable = false")));
             Assert.False(info.HDAvailable);
             Assert.Contains("&fmt=18&", info.DownloadURL);
+            info = Load(Serve(Stub("watch.html").Replace("var isHDAvailable = true;", "").Replace("watch-view-count", "")));
+            Assert.True(info.isDoneLoading);
+            Assert.False(info.HDAvailable);
+            Assert.Equal(0, info.views);
         }
 
         [Fact]
