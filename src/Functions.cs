@@ -45,6 +45,13 @@ namespace YTDOWNLOADER
             while (inBetween("/watch?v=", "&feature=channel_page", returner) != "")
             {
                 string videoID = inBetween("/watch?v=", "&feature=channel_page", returner);
+                // A /watch?v= link without &feature=channel_page is no channel link: drop its
+                // marker and look on.
+                if (!returner.Contains("/watch?v=" + videoID + "&feature=channel_page"))
+                {
+                    returner = returner.Remove(returner.IndexOf("/watch?v="), "/watch?v=".Length);
+                    continue;
+                }
                 returner = returner.Replace("/watch?v=" + videoID + "&feature=channel_page", "");
                 videoids[curVideoCount] = videoID;
                 curVideoCount++;

@@ -117,6 +117,8 @@ namespace YTDOWNLOADER.Tests
         public void ChannelVideoIDSListsEachLinkedVideoOnceInPageOrder()
         {
             Assert.Equal("first01,second2,third03", functions.channelVideoIDS(Serve(Stub("channel.html"))));
+            string withPlainLink = Stub("channel.html").Replace("<body>", "<body><a href=\"/watch?v=other99\">Other</a>");
+            Assert.Equal("first01,second2,third03", functions.channelVideoIDS(Serve(withPlainLink)));
         }
 
         [Fact]
