@@ -87,10 +87,14 @@ namespace YTDOWNLOADER
                 requestStream.Write(formBytes, 0, formBytes.Length);
                 requestStream.Close();
             }
-            HttpWebResponse Response = (HttpWebResponse)Request.GetResponse();
-            System.IO.Stream ResponseStream = Response.GetResponseStream();
-            StreamReader reader = new StreamReader(ResponseStream);
-            returner = reader.ReadToEnd();
+            using (HttpWebResponse Response = (HttpWebResponse)Request.GetResponse())
+            {
+                System.IO.Stream ResponseStream = Response.GetResponseStream();
+                using (StreamReader reader = new StreamReader(ResponseStream))
+                {
+                    returner = reader.ReadToEnd();
+                }
+            }
             return returner;
         }
     }
