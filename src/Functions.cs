@@ -39,20 +39,20 @@ namespace YTDOWNLOADER
         }
         public string channelVideoIDS(string channel)
         {
-            string returner = HKPV(channel, "", "", 10, "", "");
+            string htmlOfPage = HKPV(channel, "", "", 10, "", "");
             string[] videoids = new string[500];
             int curVideoCount = 0;
-            while (inBetween("/watch?v=", "&feature=channel_page", returner) != "")
+            while (inBetween("/watch?v=", "&feature=channel_page", htmlOfPage) != "")
             {
-                string videoID = inBetween("/watch?v=", "&feature=channel_page", returner);
+                string videoID = inBetween("/watch?v=", "&feature=channel_page", htmlOfPage);
                 // A /watch?v= link without &feature=channel_page is no channel link: drop its
                 // marker and look on.
-                if (!returner.Contains("/watch?v=" + videoID + "&feature=channel_page"))
+                if (!htmlOfPage.Contains("/watch?v=" + videoID + "&feature=channel_page"))
                 {
-                    returner = returner.Remove(returner.IndexOf("/watch?v="), "/watch?v=".Length);
+                    htmlOfPage = htmlOfPage.Remove(htmlOfPage.IndexOf("/watch?v="), "/watch?v=".Length);
                     continue;
                 }
-                returner = returner.Replace("/watch?v=" + videoID + "&feature=channel_page", "");
+                htmlOfPage = htmlOfPage.Replace("/watch?v=" + videoID + "&feature=channel_page", "");
                 videoids[curVideoCount] = videoID;
                 curVideoCount++;
             }
