@@ -34,8 +34,7 @@ namespace YTDOWNLOADER
         {
             // CRLF is replaced before Environment.NewLine, so each Windows line break becomes one
             // space, not two.
-            toSearch = new Regex(@"<[^>]*>").Replace(toSearch, "").Replace("\r\n", " ").Replace(Environment.NewLine, " ");
-            return toSearch;
+            return new Regex(@"<[^>]*>").Replace(toSearch, "").Replace("\r\n", " ").Replace(Environment.NewLine, " ");
         }
         public string channelVideoIDS(string channel)
         {
@@ -83,14 +82,13 @@ namespace YTDOWNLOADER
                 Request.ContentType = "application/x-www-form-urlencoded";
                 byte[] formBytes = Encoding.ASCII.GetBytes(PDATA);
                 Request.ContentLength = formBytes.Length;
-                System.IO.Stream requestStream = Request.GetRequestStream();
+                Stream requestStream = Request.GetRequestStream();
                 requestStream.Write(formBytes, 0, formBytes.Length);
                 requestStream.Close();
             }
             using (HttpWebResponse Response = (HttpWebResponse)Request.GetResponse())
             {
-                System.IO.Stream ResponseStream = Response.GetResponseStream();
-                using (StreamReader reader = new StreamReader(ResponseStream))
+                using (StreamReader reader = new StreamReader(Response.GetResponseStream()))
                 {
                     returner = reader.ReadToEnd();
                 }
